@@ -50,8 +50,8 @@ corrupt_file(){
     refused "$tmp/bad/out/Setup.exe" "$tmp/bad/dir" "Fichier corrompu" && ! ls "$tmp/bad/dir/logo.ico"* 2>/dev/null
 }
 path_out(){
-    payload_exe "$(sha256sum < "$top/payload/logo.ico" | cut -c1-64)" ../x out
-    refused "$tmp/out/out/Setup.exe" "$tmp/out/dir" "Chemin hors du dossier" && [ ! -e "$tmp/out/x" ]
+    payload_exe "$(sha256sum < "$top/payload/logo.ico" | cut -c1-64)" ../x climb
+    refused "$tmp/climb/out/Setup.exe" "$tmp/climb/dir" "Chemin hors du dossier" && [ ! -e "$tmp/climb/x" ]
 }
 
 check "unattended install, then again into the same folder" unattended
