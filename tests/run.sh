@@ -37,9 +37,10 @@ window(){
         mono "$1" & pid=$!
         wid=$(timeout 60 xdotool search --sync --onlyvisible --name "Installer Infinity SMP" | head -1)
         xdotool mousemove --window "$wid" 528 350 click 1
-        for i in $(seq 60); do [ -f "$HOME/.local/share/Programs/InfinityLauncher/installed-files.sha256" ] && break; sleep 1; done
+        done=$HOME/.local/share/Programs/InfinityLauncher/installed-files.sha256
+        for i in $(seq 60); do [ -f "$done" ] && break; sleep 1; done
         kill $pid
-        [ -f "$HOME/.local/share/Programs/InfinityLauncher/installed-files.sha256" ]' _ "$exe"
+        [ -f "$done" ]' _ "$exe"
 }
 folder_rules(){
     mkdir -p "$tmp/full"; touch "$tmp/full/other.txt"
