@@ -118,7 +118,10 @@ public static class Setup {
                 using(Stream input=entry.Open())using(var fs=new FileStream(tmp,FileMode.Create,FileAccess.Write))input.CopyTo(fs);
                 // Hash returns lowercase hex, so manifest hashes must also be lowercase or they
                 // never match.
-                using(var verify=File.OpenRead(tmp)) if(Hash(verify)!=item.Value){File.Delete(tmp);throw new IOException("Fichier corrompu : "+item.Key);}
+                // The hash is taken and the file closed before a mismatch deletes it, as an open
+                // file can't be deleted on Windows.
+                string actual; using(var verify=File.OpenRead(tmp)) actual=Hash(verify);
+                if(actual!=item.Value){File.Delete(tmp);throw new IOException("Fichier corrompu : "+item.Key);}
                 if(File.Exists(path)){if((File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new IOException("Lien de fichier non autorisé.");File.Delete(path);}
                 File.Move(tmp,path);hashes.Add(item.Value+"  "+item.Key);count++;report(count,manifest.Count,"Installation : "+item.Key);
             }
