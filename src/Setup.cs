@@ -129,10 +129,10 @@ public static class Setup {
         // Uses the same "hash, two spaces, path" layout as the package manifest.
         File.WriteAllLines(Path.Combine(root,"installed-files.sha256"),hashes,Encoding.UTF8);
         if(register){
-            string startup=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Infinity SMP");
-            Directory.CreateDirectory(startup);
-            Shortcut(Path.Combine(startup,"Infinity SMP.lnk"),Path.Combine(root,"combat-launcher.exe"),root);
-            Shortcut(Path.Combine(startup,"Désinstaller.lnk"),Path.Combine(root,"Uninstall.exe"),root);
+            string startMenu=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Infinity SMP");
+            Directory.CreateDirectory(startMenu);
+            Shortcut(Path.Combine(startMenu,"Infinity SMP.lnk"),Path.Combine(root,"combat-launcher.exe"),root);
+            Shortcut(Path.Combine(startMenu,"Désinstaller.lnk"),Path.Combine(root,"Uninstall.exe"),root);
             if(desktopShortcut)Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Infinity SMP.lnk"),Path.Combine(root,"combat-launcher.exe"),root);
             using(var key=Registry.CurrentUser.CreateSubKey(RegPath)){
                 key.SetValue("DisplayName","Infinity SMP Launcher");key.SetValue("DisplayVersion","1.4.0");key.SetValue("Publisher","Infinity SMP");key.SetValue("InstallLocation",root);key.SetValue("DisplayIcon",Path.Combine(root,"logo.ico"));key.SetValue("UninstallString","\""+Path.Combine(root,"Uninstall.exe")+"\"");key.SetValue("NoModify",1);key.SetValue("NoRepair",1);
