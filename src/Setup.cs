@@ -44,7 +44,7 @@ public static class Setup {
         form.Icon=Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
         var title=new Label{Text="INFINITY SMP", Left=30,Top=25,Width=560,Height=40,Font=new Font("Segoe UI",24,FontStyle.Bold)};
         var subtitle=new Label{Text="Minecraft 1.21.1 · Create Aeronautics · Combat", Left=32,Top=76,Width=560,Height=30};
-        var sub2=new Label{Text="Le launcher et les mods sont inclus.\nMinecraft sera préparé au premier lancement.", Left=32,Top=113,Width=560,Height=45};
+        var details=new Label{Text="Le launcher et les mods sont inclus.\nMinecraft sera préparé au premier lancement.", Left=32,Top=113,Width=560,Height=45};
         folder=new TextBox{Left=32,Top=177,Width=455,Text=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","InfinityLauncher")};
         var browse=new Button{Left=500,Top=175,Width=115,Height=28,Text="Parcourir…"}; browse.Click+=delegate{using(var d=new FolderBrowserDialog()){d.Description="Choisir le dossier du launcher";d.SelectedPath=folder.Text;if(d.ShowDialog(form)==DialogResult.OK)folder.Text=d.SelectedPath;}};
         desktop=new CheckBox{Left=32,Top=218,Width=550,Text="Créer un raccourci sur le Bureau",Checked=true};
@@ -67,7 +67,7 @@ public static class Setup {
         };
         // Closing is blocked while files are being copied.
         form.FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){e.Cancel=true;MessageBox.Show(form,"L’installation est en cours. Attends la fin de la copie.");}};
-        form.Controls.AddRange(new Control[]{title,subtitle,sub2,folder,browse,desktop,progress,status,install});
+        form.Controls.AddRange(new Control[]{title,subtitle,details,folder,browse,desktop,progress,status,install});
         Application.Run(form); return 0;
     }
 
